@@ -13,7 +13,7 @@ namespace System.Threading
         /// </summary>
         private static long[] mHitCount = new long[0x10000];
         private static long[] mContentCount = new long[0x10000];
-        private static MyMonitor sFoo = new MyMonitor();
+        private static MyMonitor sInstance = new MyMonitor();
         private static DateTime sTime = DateTime.Now;
         private const int ByteSize = 0x80000;   //512K
 
