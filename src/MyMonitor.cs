@@ -12,7 +12,7 @@ namespace System.Threading
         /// and Dump rely on.
         /// </summary>
         private static long[] mHitCount = new long[0x10000];
-        private static long[] mContentCount = new long[0x10000];
+        private static long[] mContendCount = new long[0x10000];
         private static MyMonitor sInstance = new MyMonitor();
         private static DateTime sTime = DateTime.Now;
         private const int ByteSize = 0x80000;   //512K
@@ -52,7 +52,7 @@ namespace System.Threading
         {
             for (int i = 0; i < mHitCount.Length; i++)
             {
-                mHitCount[i] = mContentCount[i] = 0;
+                mHitCount[i] = mContendCount[i] = 0;
             }
         }
 
@@ -72,7 +72,7 @@ namespace System.Threading
         /// <returns>the count of waits with the 'syncId'</returns>
         public static long GetContendCount(int syncId)
         {
-            return mContentCount[syncId];
+            return mContendCount[syncId];
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace System.Threading
             {
                 // Interlocked keeps counts exact when several threads mark the same id at once;
                 // ids outside 0 to 0xFFFF throw IndexOutOfRangeException.
-                Interlocked.Increment(ref mContentCount[syncId]);
+                Interlocked.Increment(ref mContendCount[syncId]);
             }
             else
             {
@@ -163,10 +163,10 @@ namespace System.Threading
                 {
                     // Only ids with a nonzero count are written, so a file from an untouched run
                     // has a header and footer and no counter lines.
-                    if (mHitCount[i] != 0 || mContentCount[i] != 0)
+                    if (mHitCount[i] != 0 || mContendCount[i] != 0)
                     {
                         // Each counter line reads id|hits|waits, for example 42|10|3.
-                        sw.WriteLine(i + "|" + mHitCount[i] + "|" + mContentCount[i]);
+                        sw.WriteLine(i + "|" + mHitCount[i] + "|" + mContendCount[i]);
                     }
                 }
                 //  write footer.
