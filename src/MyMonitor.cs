@@ -23,7 +23,7 @@ namespace System.Threading
         /// <returns>the file name of the dump file.</returns>
         public static string GetCoverFile()
         {
-            return string.Concat("cc.cov.", @CoverTag, ".", Environment.MachineName, ".txt");
+            return string.Concat("cc.cov.", CoverTag, ".", Environment.MachineName, ".txt");
         }
 
         /// <summary>
